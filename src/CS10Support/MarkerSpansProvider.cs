@@ -60,7 +60,8 @@ namespace SyvoRix.VS10X.CS10Support
                 this._spans.Remove(kind);
                 foreach (SnapshotSpan span in spans)
                 {
-                    this.OnTagsChanged(span);
+                    // Reported where the text now stands, since edits may have moved it.
+                    this.OnTagsChanged(span.TranslateTo(span.Snapshot.TextBuffer.CurrentSnapshot, SpanTrackingMode.EdgeExclusive));
                 }
             }
         }
