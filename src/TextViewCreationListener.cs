@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel.Composition;
 using EnvDTE80;
 using Microsoft.VisualStudio.Editor;
@@ -308,8 +309,8 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 				}
 
 				/// <summary>
-				/// Raising Closed first lets the manager drop this sink before the filter and
-				/// handlers are removed.
+				/// Raising Closed first lets the manager drop this sink before the filter,
+				/// handlers and timers are removed.
 				/// </summary>
 				private void _textView_Closed(object sender, EventArgs e)
 				{
@@ -318,6 +319,11 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 						this.OnClosed();
 						this._RemoveCommandFilter();
 						this._DisconnectAllEvents();
+						this._DisconnectControlEvents();
+						this._commandFilter.CopyPasteOperation -= this._commandFilter_CopyPasteOperation;
+						this._timerKeyProcessorFinder.Dispose();
+						if(this._timerGetMarkerSpansProvider != null) { this._timerGetMarkerSpansProvider.Stop(); }
+						if(this._timerClearMarkers != null) { this._timerClearMarkers.Stop(); }
 					}
 					catch (Exception ex)
 					{
@@ -332,7 +338,8 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 						// Retries every 100 ms on a pool thread, at most about 1000 times (roughly
 						// 100 seconds). Copy and paste handling is only hooked once the key
 						// processor is found, because the popup code uses it without null checks.
-						if(keyProcessorFinderCallback_InfiniteLoopPrevention++ > 1000) { return; }
+						// The timer is disposed once found or the limit is reached.
+						if(keyProcessorFinderCallback_InfiniteLoopPrevention++ > 1000) { this._timerKeyProcessorFinder.Dispose(); return; }
 
 						try
 						{
@@ -346,6 +353,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 						}
 						else
 						{
+							this._timerKeyProcessorFinder.Dispose();
 							this._commandFilter.CopyPasteOperation += this._commandFilter_CopyPasteOperation;
 						}
 					}
@@ -562,7 +570,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 				{
 					if(!this._textView.Selection.IsEmpty)
 					{
-						this._dataManager.AddItem(this._textView.Selection.SelectedSpans[0].GetText());
+						this._dataManager.AddItem(string.Join(Environment.NewLine, this._textView.Selection.SelectedSpans.Select(span => span.GetText())));
 					}
 				}
 
@@ -637,8 +645,9 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 
 						string adjustText = string.Empty;
 						// Virtual spaces are turned into real whitespace so the clip lands at the
-						// visual column. With tabs kept and tab size 4, 10 virtual spaces become
-						// two tabs and two spaces.
+						// visual column. With tabs kept, tab stops count from the line-end column:
+						// on an empty line with tab size 4, 10 virtual spaces become two tabs and
+						// two spaces.
 						if(adjust > 0)
 						{
 							adjustText = new string(' ', adjust);
@@ -647,8 +656,13 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 								&& this._textView.Options.IsOptionDefined<int>(DefaultOptions.TabSizeOptionId, false))
 							{
 								int tabSize = this._textView.Options.GetOptionValue<int>(DefaultOptions.TabSizeOptionId);
-								int numberOfTabs = adjust / tabSize;
-								int numberOfSpaces = adjust % tabSize;
+								int lineEndColumn = 0;
+								foreach(char c in pasteDestination.GetContainingLine().GetText())
+								{
+									lineEndColumn = (c == '\t') ? (lineEndColumn / tabSize + 1) * tabSize : lineEndColumn + 1;
+								}
+								int numberOfTabs = (lineEndColumn + adjust) / tabSize - lineEndColumn / tabSize;
+								int numberOfSpaces = (numberOfTabs > 0) ? (lineEndColumn + adjust) % tabSize : adjust;
 								adjustText = new string('\t', numberOfTabs) + new string(' ', numberOfSpaces);
 							}
 						}
@@ -866,12 +880,12 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 					double actualWidth = this._adornment.ActualWidth;
 
 					// Placed 5 px inside the bottom-right viewport corner, clamped so it never
-					// goes above the top or left of the view.
+					// goes above the top or left of the viewport.
 					double top = this._textView.ViewportBottom - actualHeight - 5;
 					if(top < this._textView.ViewportTop) { top = this._textView.ViewportTop; }
 
 					double left = this._textView.ViewportRight - actualWidth - 5;
-					if(left < 0) { left = 0; }
+					if(left < this._textView.ViewportLeft) { left = this._textView.ViewportLeft; }
 
 					System.Windows.Controls.Canvas.SetTop(this._adornment, top);
 					System.Windows.Controls.Canvas.SetLeft(this._adornment, left);
