@@ -103,7 +103,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
                     {
                         // Escape is swallowed only while the popup is open; otherwise it falls
                         // through to the next target so normal Escape behaviour stays.
-                        case 0x00000067: //ESC
+                        case (uint)VSConstants.VSStd2KCmdID.CANCEL:
                             if (this.PopupOpen)
                             {
                                 this.OnControlKeyPressed(ControlKeyKind.Escape);
@@ -117,7 +117,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
                 {
                     switch (nCmdID)
                     {
-                        case 15: // copy
+                        case (uint)VSConstants.VSStd97CmdID.Copy:
 
                             // The event is raised before the next target runs, so subscribers see
                             // the clipboard as it was before this copy. While the popup is open no
@@ -130,7 +130,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
                             if (this.NextTarget != null) return this.NextTarget.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
                             else return VSConstants.S_OK;
 
-                        case 16: // cut
+                        case (uint)VSConstants.VSStd97CmdID.Cut:
 
                             if (!this.PopupOpen) // Không tạo bản ghi
                             {
@@ -142,7 +142,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 
                         // Paste is never passed to the next target; the subscriber must insert the
                         // text itself, or nothing is pasted.
-                        case 26:  // paste
+                        case (uint)VSConstants.VSStd97CmdID.Paste:
 
                             OnCopyPasteOperation(CopyPasteOperationKind.Paste);
 
