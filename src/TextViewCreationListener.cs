@@ -426,7 +426,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 					{
 						switch(e.KeyKind)
 						{
-							case SyvoRix.VS10X.SuperCopyPaste.CommandFilter.ControlKeyKind.Escape:
+							case CommandFilter.ControlKeyKind.Escape:
 								this._HideAndClearMarker();
 								if(!_textView.Selection.IsEmpty)
 								{
@@ -465,31 +465,31 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 						
 						switch(e.KeyKind)
 						{
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N1:
+							case MyKeyProcessor.KeyKind.N1:
 								keyNumber = 1;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N2:
+							case MyKeyProcessor.KeyKind.N2:
 								keyNumber = 2;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N3:
+							case MyKeyProcessor.KeyKind.N3:
 								keyNumber = 3;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N4:
+							case MyKeyProcessor.KeyKind.N4:
 								keyNumber = 4;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N5:
+							case MyKeyProcessor.KeyKind.N5:
 								keyNumber = 5;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N6:
+							case MyKeyProcessor.KeyKind.N6:
 								keyNumber = 6;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N7:
+							case MyKeyProcessor.KeyKind.N7:
 								keyNumber = 7;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N8:
+							case MyKeyProcessor.KeyKind.N8:
 								keyNumber = 8;
 								break;
-							case SyvoRix.VS10X.SuperCopyPaste.MyKeyProcessor.KeyKind.N9:
+							case MyKeyProcessor.KeyKind.N9:
 								keyNumber = 9;
 								break;
 							default:
@@ -511,7 +511,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 							if(_selected.Count > 0)
 							{
 								this._textView.Selection.Clear();
-								ITextSnapshot snapshot = (this._textView as ITextView).TextBuffer.CurrentSnapshot;
+								ITextSnapshot snapshot = this._textView.TextBuffer.CurrentSnapshot;
 
 								if(_selected.Count > 1)
 								{
@@ -628,7 +628,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 						EditPoint initialPoint = null;
 						if(currentDocument != null)
 						{
-							initialPoint = currentDocument.CreateEditPoint((EnvDTE.TextPoint)currentDocument.Selection.ActivePoint);
+							initialPoint = currentDocument.CreateEditPoint(currentDocument.Selection.ActivePoint);
 						}
 						// LineUp throws on the first line; the flag records whether the point
 						// moved so it can be moved back before formatting.
@@ -669,8 +669,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 
 						// Insert, format and markers share one undo unit, so one undo reverts the
 						// whole paste.
-						UndoContext selectOp = null;
-						selectOp = this._dte2.UndoContext;
+						UndoContext selectOp = this._dte2.UndoContext;
 						selectOp.Open("Paste '" + text + "'", false);
 
 						var edit = this._textView.TextBuffer.CreateEdit();
@@ -696,7 +695,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 							{
 								initialPoint.LineDown(1);
 							}
-							var secondPoint = currentDocument.CreateEditPoint((EnvDTE.TextPoint)currentDocument.Selection.ActivePoint);
+							var secondPoint = currentDocument.CreateEditPoint(currentDocument.Selection.ActivePoint);
 							try
 							{
 								initialPoint.SmartFormat(secondPoint);
@@ -735,8 +734,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 							this._selected.Add(this._textView.TextBuffer.CurrentSnapshot.CreateTrackingSpan(sp.Span, SpanTrackingMode.EdgeInclusive));
 						}
 
-						UndoContext replOp = null;
-						replOp = this._dte2.UndoContext;
+						UndoContext replOp = this._dte2.UndoContext;
 						replOp.Open("Paste '" + text + "'", false);
 
 						var edit = this._textView.TextBuffer.CreateEdit();
