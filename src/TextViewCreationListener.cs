@@ -603,8 +603,8 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 
 					// A non-empty stream selection takes the insert path; only a box selection
 					// reaches the per-span replace branch below.
-					bool isMultiPasteIntoIndividualCarets = (!this._textView.Selection.IsEmpty && this._textView.Selection.Mode == TextSelectionMode.Stream);
-					if (this._textView.Selection.IsEmpty || isMultiPasteIntoIndividualCarets)
+					bool isStreamSelection = (!this._textView.Selection.IsEmpty && this._textView.Selection.Mode == TextSelectionMode.Stream);
+					if (this._textView.Selection.IsEmpty || isStreamSelection)
 					{
 						if(!this._textView.Selection.IsEmpty)
 						{
@@ -622,7 +622,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 
 						// The insert lands at the buffer position; virtual space past line end is
 						// filled by adjustText, not by the caret position.
-						int startingNextparagraphOfText = pasteDestination.Position;
+						int insertPosition = pasteDestination.Position;
 
 						TextDocument currentDocument = this._dte2.ActiveDocument.Object("TextDocument") as EnvDTE.TextDocument;
 						EditPoint initialPoint = null;
@@ -669,21 +669,21 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 
 						// Insert, format and markers share one undo unit, so one undo reverts the
 						// whole paste.
-						UndoContext selectOp = this._dte2.UndoContext;
-						selectOp.Open("Paste '" + text + "'", false);
+						UndoContext undoContext = this._dte2.UndoContext;
+						undoContext.Open("Paste '" + text + "'", false);
 
 						var edit = this._textView.TextBuffer.CreateEdit();
 
 						string stuffToInsert = adjustText + text;
 
-						edit.Insert(startingNextparagraphOfText, stuffToInsert);
+						edit.Insert(insertPosition, stuffToInsert);
 						edit.Apply();
 
 						// The span excludes the leading whitespace and tracks EdgeExclusive, so
 						// later text typed at either edge is not highlighted or replaced by a
 						// later number-key swap.
 						var stuffInsertedSpan = this._textView.TextBuffer.CurrentSnapshot.CreateTrackingSpan(
-							startingNextparagraphOfText + adjustText.Length, text.Length, SpanTrackingMode.EdgeExclusive);
+							insertPosition + adjustText.Length, text.Length, SpanTrackingMode.EdgeExclusive);
 						this._selected.Add(stuffInsertedSpan);
 
 						// Formatting runs from one line above the start to the caret; Basic
@@ -703,7 +703,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 							catch { }
 						}
 
-						selectOp.Close();
+						undoContext.Close();
 
 						if(this._markerSpansProvider != null)
 						{
@@ -734,8 +734,8 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 							this._selected.Add(this._textView.TextBuffer.CurrentSnapshot.CreateTrackingSpan(sp.Span, SpanTrackingMode.EdgeInclusive));
 						}
 
-						UndoContext replOp = this._dte2.UndoContext;
-						replOp.Open("Paste '" + text + "'", false);
+						UndoContext undoContext = this._dte2.UndoContext;
+						undoContext.Open("Paste '" + text + "'", false);
 
 						var edit = this._textView.TextBuffer.CreateEdit();
 						// All replacements go in one edit against one snapshot, so earlier
@@ -746,7 +746,7 @@ namespace SyvoRix.VS10X.SuperCopyPaste
 						}
 						edit.Apply();
 
-						replOp.Close();
+						undoContext.Close();
 
 						if(this._markerSpansProvider != null)
 						{
